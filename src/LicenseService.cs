@@ -32,7 +32,7 @@ namespace Licensing
 {
     public static class LicenseService
     {
-        const string Url = "https://license-api.example/functions/v1/license";
+        static readonly string Url = Environment.GetEnvironmentVariable("LICENSE_API_URL") ?? "https://license-api.example/functions/v1/license";
         const string Key = "YOUR_SUPABASE_PUBLISHABLE_KEY";
         const string StoreKey = @"Software\Bluefin Labs\Tag Studio";
 
