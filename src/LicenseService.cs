@@ -107,7 +107,7 @@ namespace Licensing
                 Note = json.TryGetProperty("note", out var note) ? note.GetString() ?? "" : "",
                 CustomerName = json.TryGetProperty("customerName", out var c) ? c.GetString() ?? "" : ""
             };
-            if (status == "approved")
+            if (status == "مفعل")
             {
                 status2.Code = json.GetProperty("code").GetString() ?? "";
                 // Parsed with the current culture; the expiry string must match its date format or

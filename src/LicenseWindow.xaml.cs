@@ -66,9 +66,9 @@ namespace TagPrintingSoftware
                 // The expiry goes as yyyy-MM-dd, or null when no licence exists. If this throws,
                 // _requestId and the file keep their previous value.
                 _requestId = await LicenseService.RenewAsync(
-                    type,
                     CustomerBox.Text.Trim(),
                     MobileBox.Text.Trim(),
+                    type,
                     current == null ? (string)null : current.ExpiryDate.ToString("yyyy-MM-dd"));
 
                 // This creates the folder on first run and does nothing if it already exists.
