@@ -91,41 +91,41 @@ namespace Licensing
             key.SetValue("A", encrypted, RegistryValueKind.Binary);
         }
 
-        public static async Task<string> RenewAsync(string licenseCode, string email, string contact, string currentExpiry)
+        public static async Task<string> RenewAsync(string customerName, string mobile, string requestType, string currentExpiry)
         {
-            var json = await PostAsync(new { action = "request", customerName = licenseCode, hardwareId = HardwareId, reason = email, requestType = contact, currentExpiry });
+            var json = await PostAsync(new { action = "request", customerName, hardwareId = HardwareId, reason = mobile, requestType, currentExpiry });
             return json.GetProperty("requestNo").GetString();
         }
 
-        public static async Task<RequestStatus> ActivateAsync(string activationCode)
+        public static async Task<RequestStatus> ActivateAsync(string requestNo)
         {
-            var json = await PostAsync(new { action = "check", requestNo = activationCode, hardwareId = HardwareId });
+            var json = await PostAsync(new { action = "check", requestNo, hardwareId = HardwareId });
             var status = json.GetProperty("status").GetString() ?? "";
-            var status2 = new RequestStatus
+            var result = new RequestStatus
             {
                 Status = status,
                 Note = json.TryGetProperty("note", out var note) ? note.GetString() ?? "" : "",
-                CustomerName = json.TryGetProperty("customerName", out var c) ? c.GetString() ?? "" : ""
+                CustomerName = json.TryGetProperty("customerName", out var customerName) ? customerName.GetString() ?? "" : ""
             };
             if (status == "مفعل")
             {
-                status2.Code = json.GetProperty("code").GetString() ?? "";
+                result.Code = json.GetProperty("code").GetString() ?? "";
                 // Parsed with the current culture; the expiry string must match its date format or
                 // this throws.
-                status2.Expiry = DateTime.Parse(json.GetProperty("expiryDate").GetString()!);
+                result.Expiry = DateTime.Parse(json.GetProperty("expiryDate").GetString()!);
                 // Only an approved check writes a licence; pending or rejected statuses leave the
                 // stored one untouched.
                 Save(new LocalLicense
                 {
                     HardwareId = HardwareId,
-                    ActivationCode = status2.Code,
-                    CustomerName = status2.CustomerName,
-                    ExpiryDate = status2.Expiry,
+                    ActivationCode = result.Code,
+                    CustomerName = result.CustomerName,
+                    ExpiryDate = result.Expiry,
                     ActivatedUtc = DateTime.UtcNow,
                     LastRunUtc = DateTime.UtcNow
                 });
             }
-            return status2;
+            return result;
         }
 
         static async Task<JsonElement> PostAsync(object body)
