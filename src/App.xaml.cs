@@ -1,5 +1,4 @@
 using System.Windows;
-using TagPrintingSoftware;
 using Licensing;
 
 namespace TagPrintingSoftware;

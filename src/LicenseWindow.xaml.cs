@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Media;
 using Licensing;
 using Resources;
 
@@ -50,7 +51,7 @@ namespace TagPrintingSoftware
             await ApplyAsync("\u062A\u062C\u062F\u064A\u062F \u0627\u0644\u0627\u0634\u062A\u0631\u0627\u0643");
         }
 
-        private async System.Threading.Tasks.Task ApplyAsync(string type)
+        private async Task ApplyAsync(string type)
         {
             if (string.IsNullOrWhiteSpace(CustomerBox.Text))
             {
@@ -69,7 +70,7 @@ namespace TagPrintingSoftware
                     CustomerBox.Text.Trim(),
                     MobileBox.Text.Trim(),
                     type,
-                    current == null ? (string)null : current.ExpiryDate.ToString("yyyy-MM-dd"));
+                    current == null ? null : current.ExpiryDate.ToString("yyyy-MM-dd"));
 
                 // This creates the folder on first run and does nothing if it already exists.
                 Directory.CreateDirectory(Path.GetDirectoryName(_requestFile));
@@ -103,11 +104,11 @@ namespace TagPrintingSoftware
                     // XAML. If that layout changes, it throws InvalidCastException, which the
                     // catch below shows as the message.
                     Border successBox = (Border)((ScrollViewer)RequestText.Parent).Parent;
-                    successBox.Background = new System.Windows.Media.SolidColorBrush(
-                        System.Windows.Media.Color.FromRgb(0x09, 0x48, 0x3C));
-                    successBox.BorderBrush = new System.Windows.Media.SolidColorBrush(
-                        System.Windows.Media.Color.FromRgb(0x23, 0xBE, 0x8B));
-                    RequestText.Foreground = System.Windows.Media.Brushes.White;
+                    successBox.Background = new SolidColorBrush(
+                        Color.FromRgb(0x09, 0x48, 0x3C));
+                    successBox.BorderBrush = new SolidColorBrush(
+                        Color.FromRgb(0x23, 0xBE, 0x8B));
+                    RequestText.Foreground = Brushes.White;
                     RequestText.FontSize = 14;
                     RequestText.Text = "✓ تم تفعيل الترخيص بنجاح\n" +
                         "العميل: " + status.CustomerName + "   •   الصلاحية: " +
@@ -115,7 +116,7 @@ namespace TagPrintingSoftware
                     // The pause of 1800 ms keeps the success card visible before the window
                     // closes. Setting DialogResult only closes the window when it was opened with
                     // ShowDialog.
-                    await System.Threading.Tasks.Task.Delay(1800);
+                    await Task.Delay(1800);
                     DialogResult = true;
                 }
                 else
